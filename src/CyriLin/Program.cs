@@ -221,7 +221,7 @@ internal class Program
             try { File.Delete(path); } catch { }
         }
 
-        Type catalogType = Type.GetTypeFromProgID("ADOX.Catalog")
+        Type catalogType = Type.GetTypeFromProgID("ADOX.Catalog") ?? Type.GetType("ADOX.Catalog")
             ?? throw new Exception("ADOX.Catalog COM component is not registered on this system.\n"
                 + "This requires Microsoft Access or Microsoft Access Database Engine to be installed.");
 
