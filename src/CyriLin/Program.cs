@@ -281,7 +281,7 @@ internal class Program
         {
             foreach (string key in record.Keys)
             {
-                string cleanKey = key?.ToString() ?? "";
+                string cleanKey = key ?? "";
                 if (string.IsNullOrEmpty(cleanKey)) continue;
                 if (cleanKey.Equals("id", StringComparison.OrdinalIgnoreCase)) continue;
 
